@@ -4,6 +4,8 @@ namespace Intel.PVT.ApplicationModel
 
     using System;
     using System.IO;
+    using System.Linq;
+    using System.Xml;
     using System.Xml.Serialization;
 
     using Intel.PVT.ApplicationModel.Script;
@@ -12,6 +14,8 @@ namespace Intel.PVT.ApplicationModel
     using Intel.PVT.Common.Exceptions;
 
     using Microsoft.Practices.EnterpriseLibrary.Logging;
+
+    using Exceptions = Intel.PVT.ApplicationModel.Script.Exceptions;
 
     #endregion
 
@@ -26,6 +30,8 @@ namespace Intel.PVT.ApplicationModel
         private const string THIS_MODULE = "AppLaunchCfg";
 
         private const string SCRIPT_LIBRARY_NOT_FOUND_MESSAGE = "PvtApplication.SetScriptLib script library not found.";
+
+        private const string RESULTS_ROOT_ELEMENT = "TestResults";
 
         #endregion
 
@@ -399,6 +405,47 @@ namespace Intel.PVT.ApplicationModel
                 hashCode = (hashCode * 397)
                            ^ (this.ExecutablePathScript != null ? this.ExecutablePathScript.GetHashCode() : 0);
                 return hashCode;
+            }
+        }
+
+        /// <summary>
+        /// Reads the newest results XML (root element TestResults) that the application wrote into
+        /// resultDir.
+        /// </summary>
+        /// <param name="resultDir">The directory that contains result XMLs on the local hard drive.</param>
+        /// <returns>The results read from that file.</returns>
+        public IUvtTestResults GetResults(string resultDir)
+        {
+            var dir = new DirectoryInfo(resultDir);
+            if (dir.Exists)
+            {
+                foreach (FileInfo file in dir.GetFiles("*.xml").OrderByDescending(f => f.LastWriteTime))
+                {
+                    if (IsResultsFile(file))
+                    {
+                        var results = new UvtTestResults();
+                        results.DeserializeFromPath(file.FullName);
+                        Logger.Write(string.Format("{0} results read from {1}", this.AppName, file.FullName), THIS_MODULE, 3);
+                        return results;
+                    }
+                }
+            }
+
+            throw new AppLauncherException("No results found for " + this.AppName + " in " + resultDir);
+        }
+
+        private static bool IsResultsFile(FileInfo file)
+        {
+            try
+            {
+                using (XmlReader reader = XmlReader.Create(file.FullName))
+                {
+                    return reader.MoveToContent() == XmlNodeType.Element && reader.Name == RESULTS_ROOT_ELEMENT;
+                }
+            }
+            catch (XmlException)
+            {
+                return false;
             }
         }
 

@@ -48,7 +48,7 @@ namespace Intel.PVT.ApplicationModel.Script
             {
                 // A separate interpreter is used so that no script library queued on _interpreter
                 // runs ahead of the policy query.
-                string retVal = interpreter.Eval<string>("get-executionpolicy", false);
+                string retVal = interpreter.Eval<string>("(get-executionpolicy).ToString()", false);
                 return (ExecutionPolicy)Enum.Parse(typeof(ExecutionPolicy), retVal);
             }
         }
