@@ -188,6 +188,9 @@ namespace Intel.PVT.ApplicationModel.SystemSetting
             // Written to the current working directory, so each run overwrites the previous file.
             string fileName = new FileInfo("SettingBatchfile.bat").FullName;
             File.WriteAllText(fileName, ApplyBatchfile);
+            // Outside Windows a batch file starts only when it may be executed.
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(fileName, File.GetUnixFileMode(fileName) | UnixFileMode.UserExecute);
 
             using (Process p = new Process())
             {
