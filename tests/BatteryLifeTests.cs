@@ -128,6 +128,7 @@ Battery.BatteryTwoCapacity=20
             string csv = File.ReadAllText(Path.Combine(DetailedCsvDir, "BatteryLifeMeasuredData.csv"));
             Assert.StartsWith("Time Stamp,Time Lapsed (min)", csv);
             Assert.Contains("11:00,60,7,7,0", csv);
+            Directory.Delete(DetailedCsvDir, true);
         }
     }
 }
