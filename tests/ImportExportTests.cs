@@ -138,7 +138,8 @@ namespace Intel.PVT.ApplicationModel.Tests
                          Assert.Throws<ImportExportException>(() => ImportExportManager.CreateExportResults(noFingerprint)).Message);
             Assert.Equal("Result data incomplete.",
                          Assert.Throws<ImportExportException>(() => ImportExportManager.CreateExportResults(incomplete)).Message);
-            Assert.Throws<ImportExportException>(() => ImportExportManager.CreateExportResults(missingResult));
+            Assert.EndsWith(": " + _folder["none.log"],
+                            Assert.Throws<ImportExportException>(() => ImportExportManager.CreateExportResults(missingResult)).Message);
             Assert.Single(ImportExportManager.CreateExportResults(optionalResult).TestResultFiles);
             Assert.Throws<ImportExportException>(() => new ImportExportManager().ExportResults(MakeResultInfo(), new FileInfo(_folder["none/export.xml"])));
         }
@@ -158,7 +159,7 @@ namespace Intel.PVT.ApplicationModel.Tests
             _folder.Write("source/Attachments/SystemInfo/photo.txt", "a photo");
             var target = MakeFormsApi("target", "1.0", "", false);
             Assert.False(target.IsComplete("SystemInfo"));
-            var manager = new ImportExportManager();
+            var manager = new ImportExportManager { AttachmentsDir = new DirectoryInfo(_folder["target/Attachments"]) };
 
             manager.ExportForm(source, new FormExportInfo { FormName = "SystemInfo" }, new FileInfo(_folder["form.xml"]), true);
             FormExportPackage package = manager.BeginImportForm(target, new FormImportRequest { FormName = "SystemInfo" },
@@ -167,7 +168,7 @@ namespace Intel.PVT.ApplicationModel.Tests
             target.CommitDb();
 
             Assert.Equal("1.0", package.ExportInfo.FormDbVersion);
-            Assert.Equal("a photo", System.Text.Encoding.UTF8.GetString(package.Attachments[0].GetOriginalRawFileData()));
+            Assert.Equal("a photo", File.ReadAllText(_folder["target/Attachments/SystemInfo/photo.txt"]));
             Assert.True(target.IsComplete("SystemInfo"));
             Assert.Contains(">Acme</Field>", File.ReadAllText(_folder["target/BvtFormsDB.xml"]));
         }

@@ -22,8 +22,9 @@ namespace Intel.PVT.ApplicationModel.Tests
 
         public UpgradeTests()
         {
-            // The upgrade works in a fixed temp folder, which a failed run leaves behind.
-            string upgradeTemp = Path.Combine(Path.GetTempPath(), "UpgradeVersionTemp");
+            // The upgrade works in a fixed temp folder, which a failed run leaves behind (on Linux
+            // the backslash is part of its name).
+            string upgradeTemp = Path.Combine(Path.GetTempPath(), @"UpgradeVersionTemp\");
             if (Directory.Exists(upgradeTemp))
             {
                 Directory.Delete(upgradeTemp, true);
@@ -49,7 +50,8 @@ namespace Intel.PVT.ApplicationModel.Tests
             _folder.Write("Resources/TestInfoList.xml", string.Format(TestListTests.TEST_LIST, "12.0.0", "Not Run"));
             _folder.Write("Resources/BvtFormsSpec.xml", string.Format(ImportExportTests.FORMS_SPEC, "1.0", "", ""));
             _folder.Write(oldListFile, string.Format(TestListTests.TEST_LIST, programDataVersion, "Completed"));
-            _folder.Write("ProgramData/BvtFormsDB.xml", string.Format(ImportExportTests.FORMS_SPEC, "1.0", "Acme", ""));
+            _folder.Write("ProgramData/BvtFormsDB.xml", string.Format(ImportExportTests.FORMS_SPEC, "1.0", "Acme", "photo.jpg"));
+            _folder.Write("ProgramData/Attachments/SystemInfo/photo.txt", "a photo");
             _folder.Write("ProgramData/notes.txt", "old notes");
             _folder.Write("ProgramData/Attachments/Physical/scale.txt", "scale");
             UvtTestResults.Make("Battery Test - Idle", "Idle").Serialize(ProgramData("BatteryIdle.xml"));
@@ -101,6 +103,7 @@ namespace Intel.PVT.ApplicationModel.Tests
             Assert.True(File.Exists(ProgramData("BatteryIdleFingerprint.xml")));
             Assert.Contains(">Acme</Field>", File.ReadAllText(ProgramData("BvtFormsDB.xml")));
             Assert.False(File.Exists(ProgramData("notes.txt")));
+            Assert.Equal("a photo", File.ReadAllText(ProgramData("Attachments/SystemInfo/photo.txt")));
             Assert.False(Directory.Exists(ProgramData("Attachments/Physical")));
             FileInfo backup = new DirectoryInfo(_folder.Path).GetFiles("UVT_VersionUpdate_Backup_*.zip").Single();
             using (ZipArchive zip = ZipFile.OpenRead(backup.FullName))

@@ -129,7 +129,7 @@ namespace Intel.PVT.ApplicationModel.ImportExport
                     if (!rfn.Optional)
                     {
                         throw new ImportExportException(
-                            string.Format("Error: Unable to export results, required result file not found: {0}", rfn),
+                            string.Format("Error: Unable to export results, required result file not found: {0}", rfn.Name),
                             THIS_MODULE);
                     }
                     continue;
@@ -447,6 +447,14 @@ namespace Intel.PVT.ApplicationModel.ImportExport
             if (verCompResult == 1 || verCompResult == 0)
             {
                 formsMgr.MergeForm(importFormPackage.ExportedForm);
+                // Save the file attachments into the form's attachments folder:
+                if (importFormPackage.Attachments != null)
+                {
+                    foreach (FileAttachment fa in importFormPackage.Attachments)
+                    {
+                        fa.SaveAttachment(AttachmentsDir.CreateSubdirectory(importFormPackage.ExportedForm.Name));
+                    }
+                }
             }
             else
             {
