@@ -35,7 +35,7 @@ namespace Intel.PVT.ApplicationModel
         /// Log the message
         /// </summary>
         /// <param name="ex"></param>
-        public AppLauncherException(Exception ex)
+        public AppLauncherException(Exception ex) : base(ex.Message, ex)
         {
             string method = new System.Diagnostics.StackTrace().GetFrame(1).GetMethod().Name;
             Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write(

@@ -43,9 +43,10 @@ namespace Intel.PVT.ApplicationModel
         #region Methods
 
         /// <summary>
-        /// Static state shared by every helper in this class, so parsing two files at the same time
-        /// on different threads can read the wrong file.
+        /// State shared by every helper in this class; each thread has its own, so two files can be
+        /// parsed at the same time on different threads.
         /// </summary>
+        [ThreadStatic]
         private static FileInfo _inputFilePath;
 
         public static UvtTestResults GetUvtResultsFromMobileMarkResult(FileInfo filepath)
@@ -58,6 +59,8 @@ namespace Intel.PVT.ApplicationModel
 
                 if (filepath.Exists)
                 {
+                    // A file that cannot be loaded at all is reported as an error result.
+                    InitializeNavigatorFromXmlFile(filepath);
                     mobileMarkResults.TheTestResults = GetTheUvtTestResults();
                     mobileMarkResults.AppInfo = GetTheAppInfo();
                     mobileMarkResults.UvtRawResults = new FileAttachment(MobileMarkTestLabel, filepath, false);

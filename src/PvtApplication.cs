@@ -47,17 +47,16 @@ namespace Intel.PVT.ApplicationModel
         /// <param name="scriptLibCode">String representation of script library code.</param>
         internal void SetScriptLib(string scriptLibCode)
         {
-            // Unlike the FileInfo overload, this one does not check for null scripts. It throws if
-            // any of the four scripts is missing.
+            // Script elements are optional in the XML, so a missing one is skipped.
             if (string.IsNullOrWhiteSpace(scriptLibCode))
             {
                 return;
             }
 
-            this.VerifyScript.SetScriptLib(scriptLibCode);
-            this.LaunchScript.SetScriptLib(scriptLibCode);
-            this.ExecutablePathScript.SetScriptLib(scriptLibCode);
-            this.ExecutableVersionScript.SetScriptLib(scriptLibCode);
+            this.VerifyScript?.SetScriptLib(scriptLibCode);
+            this.LaunchScript?.SetScriptLib(scriptLibCode);
+            this.ExecutablePathScript?.SetScriptLib(scriptLibCode);
+            this.ExecutableVersionScript?.SetScriptLib(scriptLibCode);
         }
 
         /// <summary>

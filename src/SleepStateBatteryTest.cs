@@ -49,7 +49,7 @@ namespace Intel.PVT.ApplicationModel
 
         public SleepStateBatteryTest(string appName, string appVersion)
         {
-            // GenerateResult replaces this shell and does not copy AppInfo into the new one.
+            // GenerateResult replaces this shell and carries its AppInfo into the new one.
             GenerateResultShell(appName, appVersion);
         }
 
@@ -274,8 +274,10 @@ namespace Intel.PVT.ApplicationModel
             _batteryTestResultElements = new List<UvtTestData>();
             BuildResult();
 
-            // The new result object drops any AppInfo set by GenerateResultShell.
+            // The new result object keeps any AppInfo set by GenerateResultShell.
+            UvtAppInfo appInfo = _uvtTestResults?.AppInfo;
             _uvtTestResults = UvtTestResults.Make("Battery Test - S3 Sleep Test Results", "Battery Test - S3 Sleep Detection Results");
+            _uvtTestResults.AppInfo = appInfo ?? _uvtTestResults.AppInfo;
             _uvtTestResults.TestError = false;
             _uvtTestResults.TheTestResults.Add(new UvtTestResult { Name = "SystemCheckResults", Label = "System Check Results", TestError = false,
                 TheTestResults = _systemCheckResultElements });

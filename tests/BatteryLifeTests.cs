@@ -95,6 +95,30 @@ Battery.BatteryTwoCapacity=20
             Assert.StartsWith("The system shut down before the battery level reached 20%", results.ErrorMessage);
         }
 
+        /// <summary>
+        /// An event log whose shutdown entry is an hour ahead of now.
+        /// </summary>
+        private class FutureShutdownLog : Intel.PVT.Common.IEventLogAccessor
+        {
+            public DateTime GetWindowsShutdownTime(DateTime after)
+            {
+                return DateTime.Now.AddHours(1);
+            }
+        }
+
+        [Fact]
+        public void BatteryLife_FutureEventLogTimeWithoutTempFilesIsAnError()
+        {
+            var test = new WinIdleBatteryLifeTest(new FutureShutdownLog());
+            Assert.True(test.StartMonitoringBattery(true));
+            test.TestStartTimestamp = DateTime.Now.AddHours(-3);
+
+            test.FinishMonitoringBattery(10, 20, false);
+
+            Assert.Equal(TestState.Error, test.Status);
+            Assert.True(test.GenerateUvtResults().TestError);
+        }
+
         [Fact]
         public void BatteryLife_NotStartedCannotEnd()
         {

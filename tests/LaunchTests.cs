@@ -82,7 +82,7 @@ function Test-Marker([string]$path) { Test-Path $path }
         [Fact]
         public void Initialize_RejectsMissingInput()
         {
-            Assert.Throws<AppLauncherException>(() => AppLauncher.Initialize((FileInfo)null));
+            Assert.IsType<ArgumentNullException>(Assert.Throws<AppLauncherException>(() => AppLauncher.Initialize((FileInfo)null)).InnerException);
             Assert.Throws<AppLauncherException>(() => AppLauncher.Initialize(new FileInfo(_folder["none.xml"])));
             Assert.Throws<AppLauncherException>(() => AppLauncher.Initialize(string.Empty));
         }

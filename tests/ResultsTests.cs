@@ -138,6 +138,7 @@ namespace Intel.PVT.ApplicationModel.Tests
             Assert.Equal("19.000", Value(read, "CalculatedS3BatteryLifeInDays"));
             Assert.Equal("24.000", Value(read, "TestDurationInHours"));
             Assert.Equal("30", Value(read, "Battery1Capacity"));
+            Assert.Equal("S3 App", read.AppInfo.AppName);
         }
 
         [Theory]
@@ -221,6 +222,28 @@ namespace Intel.PVT.ApplicationModel.Tests
             Assert.False(mode.TestPass);
             Assert.Equal("true", Value(mode, "Rotations 1-4 Pass"));
             Assert.Equal("One or more tests failed as indicated in the table below.", mode.Message);
+        }
+
+        [Fact]
+        public void TwoInOneMode_PartialRunClearsInstructionPagesAndChecksRotationsRecorded()
+        {
+            TwoInOneModeResults.TwoInOneModeResults.ClearFormFactorResults();
+            TwoInOneModeResults.TwoInOneModeResults.ClearRotationResults();
+            for (int i = 1; i <= 5; i++)
+            {
+                TwoInOneModeResults.TwoInOneModeResults.AddFormFactorTestData("Mode" + i, "Mode" + i, UvtResultType.Boolean, "true", "true", "pass");
+                TwoInOneModeResults.TwoInOneModeResults.AddRotationTestData("Rotation" + i, "Rotation" + i, UvtResultType.Boolean, "true", "true",
+                                                                          i == 5 ? "fail" : "pass");
+            }
+            var test = new TwoInOneModeResults.TwoInOneModeResults("2in1", "1.0");
+
+            TwoInOneModeResults.TwoInOneModeResults.ClearInstructionPageResults();
+            test.GenerateCaptruedResults();
+            test.Save(_folder["partial.xml"]);
+
+            UvtTestResults read = Read(_folder["partial.xml"]);
+            Assert.Equal(new[] { "Mode1", "Mode2", "Mode3" }, read.TheTestResults[0].TheTestResults.Select(d => d.Name));
+            Assert.Equal("false", Value(read, "Rotations 1-4 Pass"));
         }
 
         [Fact]

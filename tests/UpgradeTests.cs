@@ -128,6 +128,36 @@ namespace Intel.PVT.ApplicationModel.Tests
         }
 
         [Fact]
+        public void Upgrade_FormsSpecMissingRestoresProgramDataFromBackup()
+        {
+            UvtVersionUpdateRequest request = MakeRequest();
+            File.Delete(_folder["Resources/BvtFormsSpec.xml"]);
+            var manager = new UvtVersionUpdateManager(request);
+            manager.Initialize();
+
+            Assert.Throws<FileNotFoundException>(() => manager.Upgrade());
+
+            Assert.Equal("old notes", File.ReadAllText(ProgramData("notes.txt")));
+            Assert.Contains(">Acme</Field>", File.ReadAllText(ProgramData("BvtFormsDB.xml")));
+        }
+
+        [Fact]
+        public void Upgrade_SkipsWizardResultWhoseFingerprintIsMissing()
+        {
+            UvtVersionUpdateRequest request = MakeRequest();
+            File.Delete(ProgramData("BatteryIdleFingerprint.xml"));
+            var manager = new UvtVersionUpdateManager(request);
+            manager.Initialize();
+
+            manager.Upgrade();
+
+            var list = new TestInfoList();
+            list.DeserializeFromPath(ProgramData("TestInfoList.xml"));
+            Assert.Equal("Not Run", list._testInfoList[0].Status);
+            Assert.Equal("Completed", list._testInfoList[1].Status);
+        }
+
+        [Fact]
         public void Initialize_ComparesProgramDataVersionAndNeedsCompleteRequest()
         {
             var newer = new UvtVersionUpdateManager(MakeRequest("13.0"));

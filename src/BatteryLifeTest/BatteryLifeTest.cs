@@ -213,9 +213,9 @@ namespace Intel.PVT.ApplicationModel.BatteryLifeTest
                 Battery2Exists = DetectionEngine.BatteryInfoApi.GetBatteryTwoData().Exists.ToLower();
             }
 
-            // Battery2Exists is set only when BatteryInfoApi is available, so this comparison
-            // relies on that call having run.
-            if(Battery2Exists.Equals("true"))
+            // Battery2Exists is set only when BatteryInfoApi is available; without it the second
+            // battery is not read.
+            if("true".Equals(Battery2Exists))
             {
                 Battery2Name = Battery.Instance.BatteryTwoDeviceName;
                 Battery2Manufacturer = Battery.Instance.BatteryTwoManufacturerName;
@@ -250,10 +250,11 @@ namespace Intel.PVT.ApplicationModel.BatteryLifeTest
             // may still supply the timestamp.
             try
             {
-                ShutdownTimestamp = _eventLogAccessor.GetWindowsShutdownTime(TestStartTimestamp);
-                // A shutdown time later than now is treated as a bad event log entry.
-                if (ShutdownTimestamp > DateTime.Now)
+                DateTime shutdownTimeFromEventLog = _eventLogAccessor.GetWindowsShutdownTime(TestStartTimestamp);
+                // A shutdown time later than now is treated as a bad event log entry and not kept.
+                if (shutdownTimeFromEventLog > DateTime.Now)
                     throw new DetectionException("Shutdown time is in the future");
+                ShutdownTimestamp = shutdownTimeFromEventLog;
                 gotShutdownTimeFromEventLog = true;
 
             }
@@ -671,12 +672,11 @@ namespace Intel.PVT.ApplicationModel.BatteryLifeTest
             if (ReferenceEquals(this, obj))
                 return true;
 
-            // Only a WinIdleBatteryLifeTest can be equal through this method, so two
-            // HdVideoPlaybackBatteryLifeTest objects never compare equal here.
-            if (obj.GetType() != typeof(WinIdleBatteryLifeTest))
+            // Only a test of the same kind can be equal through this method.
+            if (obj.GetType() != GetType())
                 return false;
 
-            var nTest = obj as WinIdleBatteryLifeTest;
+            var nTest = obj as BatteryLifeTest;
             return nTest != null && Equals(nTest);
         }
 
@@ -704,12 +704,8 @@ namespace Intel.PVT.ApplicationModel.BatteryLifeTest
             {
                 int hash = (_testLabel != null ? _testLabel.GetHashCode() : 0);
                 hash = (hash * 397) ^ (_testName != null ? _testName.GetHashCode() : 0);
-                // The hash also includes TestError and ErrorMessage, which Equals does not
-                // compare.
                 hash = (hash * 397) ^ (ShutdownTimestamp.GetHashCode());
                 hash = (hash * 397) ^ (TestStartTimestamp.GetHashCode());
-                hash = (hash * 397) ^ (TestError.GetHashCode());
-                hash = (hash * 397) ^ (ErrorMessage != null ? ErrorMessage.GetHashCode() : 0);
                 hash = (hash * 397) ^ (Duration.GetHashCode());
                 hash = (hash * 397) ^ (Status.GetHashCode());
                 return hash;

@@ -52,7 +52,7 @@ namespace Intel.PVT.ApplicationModel.ImportExport {
         /// compared with AppInfo's overloaded ==, so two null infos match.
         /// </summary>
         public bool Equals(FormExportInfo other) {
-            return LaunchingAppInfo == other.LaunchingAppInfo && EvaluationLevel == other.EvaluationLevel && PlatformName == other.PlatformName && FormDbVersion == other.FormDbVersion && FormName == other.FormName;
+            return !ReferenceEquals(other, null) && LaunchingAppInfo == other.LaunchingAppInfo && EvaluationLevel == other.EvaluationLevel && PlatformName == other.PlatformName && FormDbVersion == other.FormDbVersion && FormName == other.FormName;
         }
     }
 }

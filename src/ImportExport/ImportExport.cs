@@ -553,7 +553,7 @@ namespace Intel.PVT.ApplicationModel.ImportExport
             bool retVal = true;
             foreach (ResultFileInfo rfi in list1)
             {
-                retVal = Contains(rfi.Name, list2, false);
+                retVal = Contains(new FileInfo(rfi.Name).FullName, list2, false);
                 if (!retVal)
                 {
                     break;
@@ -630,7 +630,7 @@ namespace Intel.PVT.ApplicationModel.ImportExport
                 hashCode = (hashCode * 397) ^ (EvaluationLevel != null ? EvaluationLevel.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (PlatformName != null ? PlatformName.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (TestName != null ? TestName.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (ResultFiles != null ? ResultFiles.GetHashCode() : 0);
+                hashCode = (hashCode * 397) ^ (ResultFiles != null ? ResultFiles.Count : 0);
                 return hashCode;
             }
         }
@@ -812,7 +812,7 @@ namespace Intel.PVT.ApplicationModel.ImportExport
                 int hashCode = (EvaluationLevel != null ? EvaluationLevel.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (PlatformName != null ? PlatformName.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (TestName != null ? TestName.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (ResultFiles != null ? ResultFiles.GetHashCode() : 0);
+                hashCode = (hashCode * 397) ^ (ResultFiles != null ? ResultFiles.Count : 0);
                 hashCode = (hashCode * 397) ^ (UserCompany != null ? UserCompany.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (ProjectName != null ? ProjectName.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ ExportDate.GetHashCode();

@@ -174,8 +174,9 @@ namespace Intel.PVT.ApplicationModel.Script
             }
             else
             {
-                _powershell = DuplicatePowershellState(_powershell);
-
+                PowerShell previous = _powershell;
+                _powershell = DuplicatePowershellState(previous);
+                previous.Dispose();
             }
         }
 
@@ -240,7 +241,7 @@ namespace Intel.PVT.ApplicationModel.Script
         {
             try
             {
-                PowerShell psEval = DuplicatePowershellState(_powershell);
+                using PowerShell psEval = DuplicatePowershellState(_powershell);
                 psEval.AddScript(scriptText);
                 Collection<PSObject> res = psEval.Invoke();
                 CheckForErrors(psEval, ignoreErrors, res);
@@ -306,7 +307,7 @@ namespace Intel.PVT.ApplicationModel.Script
         {
             try
             {
-                PowerShell psEval = DuplicatePowershellState(_powershell);
+                using PowerShell psEval = DuplicatePowershellState(_powershell);
                 psEval.AddScript(scriptText);
                 Collection<PSObject> res = psEval.Invoke();
                 CheckForErrors(psEval, ignoreErrors, res);
@@ -403,8 +404,8 @@ namespace Intel.PVT.ApplicationModel.Script
             // is restored by StopBeginInvoke itself.
             if (e.InvocationStateInfo.State == PSInvocationState.Completed)
             {
-                EndInvokeHandler(true, null);
                 RestorePowershellState();
+                EndInvokeHandler(true, null);
             }
             else if (e.InvocationStateInfo.State == PSInvocationState.Failed)
             {
@@ -420,8 +421,8 @@ namespace Intel.PVT.ApplicationModel.Script
                     // failure left no error record.
                     psScriptExecutionException = new PsScriptExecutionException(ps.Streams.Error[0]);
                 }
-                EndInvokeHandler(false, psScriptExecutionException);
                 RestorePowershellState();
+                EndInvokeHandler(false, psScriptExecutionException);
             }
         }
 

@@ -347,13 +347,18 @@ namespace Intel.PVT.ApplicationModel.SystemFingerprint
         public SystemFingerprintInfo Create(byte[] serializedFp)
         {
             // The XML bytes go through a temporary file because deserialisation reads from a path.
-            // The file is deleted only after a successful read, so it stays on disk if
-            // deserialisation throws.
+            // The file is deleted whether or not the read succeeds.
             string tempResultFile = Path.GetTempFileName();
             File.WriteAllBytes(tempResultFile, serializedFp);
             var fp = new SystemFingerprintInfo();
-            fp.DeserializeFromPath(tempResultFile);
-            File.Delete(tempResultFile);
+            try
+            {
+                fp.DeserializeFromPath(tempResultFile);
+            }
+            finally
+            {
+                File.Delete(tempResultFile);
+            }
             return fp;
         }
 

@@ -16,8 +16,8 @@ namespace Intel.PVT.ApplicationModel.TwoInOneModeResults
         private const int BEGINING_INSTRUCTION_PAGE_RESULT_INDEX = 3; // the starting index of form factor instruction page result
         private const int ENDING_INSTRUCTION_PAGE_RESULT_INDEX = 6;   // the ending index of form factor instruction page result
         /// <summary>
-        /// Only the first 8 rotation results are checked for the 1-4 summary; fewer than 8 makes
-        /// the loop throw an out-of-range exception.
+        /// Only the first 8 rotation results are checked for the 1-4 summary; with fewer, those
+        /// recorded are checked.
         /// </summary>
         private const int TOTAL_ROTATION_TESTS_MINUS_FACE_UP_DOWN = 8; //there are 10 roation test names. But we do a min and max, so exclude those 2 reset values
 
@@ -42,10 +42,10 @@ namespace Intel.PVT.ApplicationModel.TwoInOneModeResults
         public static void ClearInstructionPageResults()
         {
             // Removes indexes 6 down to 3 in that order so earlier removals don't shift later
-            // ones. It needs at least 7 entries; with 4 to 6 entries RemoveAt throws.
+            // ones. With 4 to 6 entries, the entries from index 3 on are removed.
             if (_formFactorResults.Count > BEGINING_INSTRUCTION_PAGE_RESULT_INDEX)
             {
-                for (int i = ENDING_INSTRUCTION_PAGE_RESULT_INDEX; i >= BEGINING_INSTRUCTION_PAGE_RESULT_INDEX; i--)
+                for (int i = System.Math.Min(ENDING_INSTRUCTION_PAGE_RESULT_INDEX, _formFactorResults.Count - 1); i >= BEGINING_INSTRUCTION_PAGE_RESULT_INDEX; i--)
                 {
                     _formFactorResults.RemoveAt(i);
                 }
@@ -179,7 +179,7 @@ namespace Intel.PVT.ApplicationModel.TwoInOneModeResults
                     TestResult = "pass"
                 };
 
-            for(int i=0; i < TOTAL_ROTATION_TESTS_MINUS_FACE_UP_DOWN; i++)
+            for(int i=0; i < TOTAL_ROTATION_TESTS_MINUS_FACE_UP_DOWN && i < _rotationResults.Count; i++)
             {
                 if(_rotationResults[i].TestResult.Equals("fail"))
                 {

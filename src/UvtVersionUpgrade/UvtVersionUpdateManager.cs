@@ -194,13 +194,12 @@ namespace Intel.PVT.ApplicationModel.UvtVersionUpgrade
                       Logger.Write("Unable to delete temporary upgrade directory: " + ex.Message, THIS_MODULE, 3);
                   }
                 }
-                catch (IOException ex)
+                catch (Exception ex)
                 {
-                    Logger.Write("An IO error occured during the upgrade process: " + ex.Message, THIS_MODULE, 3);
-                    throw;
-                }
-                catch (Exception)
-                {
+                    if (ex is IOException)
+                    {
+                        Logger.Write("An IO error occured during the upgrade process: " + ex.Message, THIS_MODULE, 3);
+                    }
                     // Rollback happens only if the backup zip exists, so a failure before
                     // CreateBackupZip leaves program data untouched.
                     if (_backupFile != null && _backupFile.Exists)
@@ -215,12 +214,13 @@ namespace Intel.PVT.ApplicationModel.UvtVersionUpgrade
 
         /// <summary>
         /// Returns false instead of throwing when any folder is missing afterwards, and Upgrade
-        /// then does nothing. Create and CreateSubdirectory do not fail on folders that already
-        /// exist, so files from an earlier run may still be in them.
+        /// then does nothing. Files left by an earlier run are removed first.
         /// </summary>
         private bool CreateTempDirectories()
         {
             _tempDir     = new DirectoryInfo(Path.Combine(Path.GetTempPath(), @"UpgradeVersionTemp\"));
+            if (_tempDir.Exists)
+                _tempDir.Delete(true);
             _tempDir.Create();
             _wizardsFolder = _tempDir.CreateSubdirectory("Wizards");
             _formsFolder   = _tempDir.CreateSubdirectory("Forms");
@@ -299,9 +299,9 @@ namespace Intel.PVT.ApplicationModel.UvtVersionUpgrade
         {
             if (testFromProgramData.Status == COMPLETED)
             {
-                if (GetTestResultVersion(testFromProgramData) >= UVTVersion.Make(currentTest.MinImportVersion))
+                try
                 {
-                    try
+                    if (GetTestResultVersion(testFromProgramData) >= UVTVersion.Make(currentTest.MinImportVersion))
                     {
                         TestResultInfo testResultInfo = GetBasicTestInfoListForExport(currentTest, testFromProgramData);
                         _ieMgr.ExportResults(testResultInfo, new FileInfo(Path.Combine(_wizardsFolder.FullName, currentTest.TestName + ".xml")));
@@ -309,10 +309,10 @@ namespace Intel.PVT.ApplicationModel.UvtVersionUpgrade
                         // leaves the default entry in the new list.
                         UpdateReplacementTestInfoList(currentTest, ref replacementTestInfoList);
                     }
-                    catch (Exception e)
-                    {
-                        Logger.Write(String.Format("Failed to export {0} for Version Upgrade. Exception message: {1}", currentTest.TestName, e.Message), THIS_MODULE, 1);
-                    }
+                }
+                catch (Exception e)
+                {
+                    Logger.Write(String.Format("Failed to export {0} for Version Upgrade. Exception message: {1}", currentTest.TestName, e.Message), THIS_MODULE, 1);
                 }
             }
             else
@@ -454,7 +454,7 @@ namespace Intel.PVT.ApplicationModel.UvtVersionUpgrade
                         try
                         {
                             // If BeginImportForm throws, EndImportForm still runs with a null
-                            // package, and the DB is committed and the status updated anyway.
+                            // package and throws, which stops the upgrade.
                             formExportPackage = _ieMgr.BeginImportForm(_updateRequest.FormsImportMgr, formImportRequest, file, true); //allow import of formsDB with different version than current build formsspec
                         }
                         catch (Exception e)
@@ -482,6 +482,7 @@ namespace Intel.PVT.ApplicationModel.UvtVersionUpgrade
             catch (Exception ex)
             {
                 Logger.Write("Importing back form data while upgrading failed " + ex.Message, THIS_MODULE, 1);
+                throw;
             }
         }
 
@@ -517,8 +518,8 @@ namespace Intel.PVT.ApplicationModel.UvtVersionUpgrade
                             ResultFiles = testInfoFromNewTestList.ResultFiles,
                             MinRequiredVersion = UVTVersion.Make(testInfoFromNewTestList.MinImportVersion)
                         };
-                        // Each file needs a Begin/End pair; an exception stops the remaining
-                        // files, and that is only logged.
+                        // Each file needs a Begin/End pair; an exception is logged and stops
+                        // the upgrade.
                         _ieMgr.BeginImportResults(testImportRequest, file);
                         _ieMgr.EndImportResults();
                     }
@@ -527,12 +528,14 @@ namespace Intel.PVT.ApplicationModel.UvtVersionUpgrade
             catch (Exception e)
             {
                 Logger.Write("Importing back form data while upgrading failed: " + e.Message, THIS_MODULE, 1);
+                throw;
             }
         }
 
         private void CreateBackupZip()
         {
             // With no parent folder no backup is made, and a later failure cannot be rolled back.
+            // A backup that fails stops the upgrade before program data is cleared.
             if (_updateRequest.ProgramDataPath.Parent != null)
             {
                 try
@@ -559,6 +562,8 @@ namespace Intel.PVT.ApplicationModel.UvtVersionUpgrade
                 catch (Exception e)
                 {
                     Logger.Write(String.Format("Failed to create backupzip {0}", e.Message), THIS_MODULE, 1);
+                    _backupFile = null;
+                    throw;
                 }
             }
         }
@@ -614,8 +619,8 @@ namespace Intel.PVT.ApplicationModel.UvtVersionUpgrade
         private TestInfoList GetTestInfoListFromCurrentBuild()
         {
             // The current build's list is read from resources under the same file name as the one
-            // in program data. The reader is never closed.
-            TextReader reader = new StreamReader(Path.Combine(_updateRequest.ResourcesDirectory, _testInfoListFromProgramDataFileName));
+            // in program data.
+            using TextReader reader = new StreamReader(Path.Combine(_updateRequest.ResourcesDirectory, _testInfoListFromProgramDataFileName));
             XmlSerializer serializer = new XmlSerializer(typeof(TestInfoList));
             TestInfoList testListFromCurrentBuild = (TestInfoList)serializer.Deserialize(reader);
             return testListFromCurrentBuild;
@@ -625,7 +630,7 @@ namespace Intel.PVT.ApplicationModel.UvtVersionUpgrade
         {
             // The version is taken from the launching app recorded in the fingerprint file; if the
             // file is missing, this throws and the caller logs it and skips the test.
-            TextReader reader = new StreamReader(Path.Combine(_updateRequest.ProgramDataPath.FullName, testFromProgramData.FingerprintFile));
+            using TextReader reader = new StreamReader(Path.Combine(_updateRequest.ProgramDataPath.FullName, testFromProgramData.FingerprintFile));
             XmlSerializer serializer = new XmlSerializer(typeof(SystemFingerprintInfo));
             SystemFingerprintInfo sys = (SystemFingerprintInfo)serializer.Deserialize(reader);
             reader.Close();

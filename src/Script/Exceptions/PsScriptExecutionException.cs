@@ -19,7 +19,7 @@ namespace Intel.PVT.ApplicationModel.Script.Exceptions
         /// Line, column and line text are filled only when the record has InvocationInfo; otherwise
         /// they stay 0, 0 and null.
         /// </summary>
-        public PsScriptExecutionException(ErrorRecord err)
+        public PsScriptExecutionException(ErrorRecord err) : base(err.Exception.Message)
         {
             if (err.InvocationInfo != null)
             {
