@@ -9,7 +9,7 @@ using Xunit;
 namespace Intel.PVT.ApplicationModel.Tests
 {
     /// <summary>
-    /// Job 12: the battery life test, with the shutdown time taken from the battery temp files
+    /// The battery life test, with the shutdown time taken from the battery temp files
     /// since the Windows event log is absent here.
     /// </summary>
     public class BatteryLifeTests : IDisposable

@@ -11,7 +11,7 @@ using Xunit;
 namespace Intel.PVT.ApplicationModel.Tests
 {
     /// <summary>
-    /// Jobs 11 and 13: the S3 wake response preconditions and the system fingerprint, from what the
+    /// The S3 wake response preconditions and the system fingerprint, from what the
     /// detection engine reads in a simulator file.
     /// </summary>
     public class DetectionTests : IDisposable

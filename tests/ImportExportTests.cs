@@ -11,7 +11,7 @@ using Xunit;
 namespace Intel.PVT.ApplicationModel.Tests
 {
     /// <summary>
-    /// Jobs 14 and 15: export and import of test results and of a form.
+    /// Export and import of test results and of a form.
     /// </summary>
     public class ImportExportTests : IDisposable
     {

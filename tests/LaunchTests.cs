@@ -9,7 +9,7 @@ using Xunit;
 namespace Intel.PVT.ApplicationModel.Tests
 {
     /// <summary>
-    /// Jobs 1 to 4: a launch configuration with its script library, the installed and version
+    /// A launch configuration with its script library, the installed and version
     /// checks, launch and verify, and reading an application's results.
     /// </summary>
     public class LaunchTests : IDisposable

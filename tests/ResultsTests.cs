@@ -10,7 +10,7 @@ using Xunit;
 namespace Intel.PVT.ApplicationModel.Tests
 {
     /// <summary>
-    /// Jobs 7 to 10: results files, MobileMark 2007 results, the S3 sleep battery result and the
+    /// Results files, MobileMark 2007 results, the S3 sleep battery result and the
     /// 2-in-1 mode result.
     /// </summary>
     public class ResultsTests : IDisposable

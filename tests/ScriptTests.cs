@@ -9,7 +9,7 @@ using Xunit;
 namespace Intel.PVT.ApplicationModel.Tests
 {
     /// <summary>
-    /// Job 6: PowerShell scripts run through PowershellScript and PsScriptInterpreter.
+    /// PowerShell scripts run through PowershellScript and PsScriptInterpreter.
     /// </summary>
     public class ScriptTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace Intel.PVT.ApplicationModel.Tests
 {
     /// <summary>
-    /// Job 5: system settings read from their XML, applied and verified by their scripts.
+    /// System settings read from their XML, applied and verified by their scripts.
     /// </summary>
     public class SettingsTests : IDisposable
     {

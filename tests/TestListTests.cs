@@ -6,7 +6,7 @@ using Xunit;
 namespace Intel.PVT.ApplicationModel.Tests
 {
     /// <summary>
-    /// Job 16: the test list, its tests and their identifiers.
+    /// The test list, its tests and their identifiers.
     /// </summary>
     public class TestListTests : IDisposable
     {

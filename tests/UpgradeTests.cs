@@ -14,7 +14,7 @@ using Xunit;
 namespace Intel.PVT.ApplicationModel.Tests
 {
     /// <summary>
-    /// Job 17: program data of an older version upgraded to this one.
+    /// Program data of an older version upgraded to this one.
     /// </summary>
     public class UpgradeTests : IDisposable
     {
