@@ -214,8 +214,8 @@ namespace Intel.PVT.ApplicationModel
         /// </summary>
         private static string CalculateBatteryLifeInDays()
         {
-            var totalSeconds = _endtime - _starttime;
-            double elapsed = totalSeconds.TotalSeconds;
+            var testDuration = _endtime - _starttime;
+            double elapsed = testDuration.TotalSeconds;
             double drain = _startBatteryPercentage - _endBatteryPercentage;
 
             // A drain of zero divides by zero and gives NaN or infinity; a negative drain gives a

@@ -46,7 +46,7 @@ namespace Intel.PVT.ApplicationModel.BatteryLifeTest
         private const string BATTERY2_CAPACITY_LABEL = "Battery 2 Capacity";
         private const string BATTERY2_FULLCHARGECAPACITY_LABEL = "Battery 2 Full Charge Capacity";
 
-        private const string DEFAULT_ERROR_MESSAGE2 = "An error occurred during the test";
+        private const string DEFAULT_ERROR_STATE_MESSAGE = "An error occurred during the test";
         private const string EARLY_SHUTDOWN_ERROR_MSG = "The system shut down before the battery level reached 20%. A battery life result cannot be calculated";
         #endregion
 
@@ -274,10 +274,10 @@ namespace Intel.PVT.ApplicationModel.BatteryLifeTest
                 if (!gotShutdownTimeFromEventLog)
                     ShutdownTimestamp = shutdownTimeFromBatteryTempFile;
             }
-            catch (Exception e2)
+            catch (Exception e)
             {
                 //something is really wrong (corrupt file names?). Set the test to error
-                SetErrorState("An error occurred during the test: " + e2.Message);
+                SetErrorState("An error occurred during the test: " + e.Message);
             }   
 
             try
@@ -525,7 +525,7 @@ namespace Intel.PVT.ApplicationModel.BatteryLifeTest
         private void SetErrorState(string message)
         {
             Status = TestState.Error;
-            ErrorMessage = string.IsNullOrEmpty(message) ? DEFAULT_ERROR_MESSAGE2 : message;
+            ErrorMessage = string.IsNullOrEmpty(message) ? DEFAULT_ERROR_STATE_MESSAGE : message;
             TestError = true;
         }
 

@@ -97,7 +97,7 @@ namespace Intel.PVT.ApplicationModel.Script
             Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write("DefaultEndResult::" + success + ", no errors.", THIS_MODULE, 3);
         }
 
-        private static void DefaultErrorHander(PsScriptExecutionException ex)
+        private static void DefaultErrorHandler(PsScriptExecutionException ex)
         {
             throw ex;
         }
@@ -219,7 +219,7 @@ namespace Intel.PVT.ApplicationModel.Script
             return retVal;
         }
 
-        private static T GePsValue<T>(PSObject obj)
+        private static T GetPsValue<T>(PSObject obj)
         {
             T retVal;
             // Requires an exact type match with no conversion. A script returning an int for T =
@@ -252,7 +252,7 @@ namespace Intel.PVT.ApplicationModel.Script
                 }
                 // Only the last object written to the pipeline is returned; earlier output is
                 // dropped.
-                return GePsValue<T>(res[res.Count - 1]);
+                return GetPsValue<T>(res[res.Count - 1]);
             }
             catch (PsScriptInvalidReturnTypeException ex)
             {
@@ -334,7 +334,7 @@ namespace Intel.PVT.ApplicationModel.Script
 
             if (_errorHandler == null)
             {
-                SetErrorHandler(DefaultErrorHander);
+                SetErrorHandler(DefaultErrorHandler);
             }
 
             if (_powershell == null)

@@ -222,9 +222,9 @@ namespace Intel.PVT.ApplicationModel.SystemSetting
                 result = ApplyScript.EvalStr();
                 Logger.Write(msg + ".  SUCCESS.", THIS_MODULE, 3);
             }
-            catch (PsScriptExecutionException PsScriptExecutionException)
+            catch (PsScriptExecutionException ex)
             {
-                Logger.Write(PsScriptExecutionException + ".  FAILED.", THIS_MODULE, 3);
+                Logger.Write(ex + ".  FAILED.", THIS_MODULE, 3);
                 // Only script execution errors are logged here; they are rethrown so the caller
                 // still decides how to handle them.
                 throw;
@@ -245,12 +245,12 @@ namespace Intel.PVT.ApplicationModel.SystemSetting
                 // Returns whatever the script reports for starting; StopBeginApply ends it.
                 return ApplyScript.BeginInvoke(interpreter, ignoreErrors);
             }
-            catch (PsScriptExecutionException PsScriptExecutionException)
+            catch (PsScriptExecutionException ex)
             {
                 // Frame 1 is the method that called BeginApply, recorded so the log shows who
                 // started the failed apply.
                 string callingMethod = new StackTrace().GetFrame(1).GetMethod().Name;
-                Logger.Write(string.Format("SystemSetting.BeginApply error applying {0}. Error: {1}.  Called from {2}", Name, PsScriptExecutionException.Message, callingMethod), THIS_MODULE, 1);
+                Logger.Write(string.Format("SystemSetting.BeginApply error applying {0}. Error: {1}.  Called from {2}", Name, ex.Message, callingMethod), THIS_MODULE, 1);
                 throw;
             }
         }
@@ -279,9 +279,9 @@ namespace Intel.PVT.ApplicationModel.SystemSetting
                 result = VerifyScript.EvalStr();
                 Logger.Write(string.Format(msg + ". VERIFY RESULT: {0}", result), THIS_MODULE, 3);
             }
-            catch (PsScriptExecutionException PsScriptExecutionException)
+            catch (PsScriptExecutionException ex)
             {
-                Logger.Write(PsScriptExecutionException + ". VERIFY FAILED.", THIS_MODULE, 3);
+                Logger.Write(ex + ". VERIFY FAILED.", THIS_MODULE, 3);
                 throw;
             }
 

@@ -13,13 +13,13 @@ namespace Intel.PVT.ApplicationModel.TwoInOneModeResults
         private static readonly List<UvtTestData> _rotationResults = new List<UvtTestData>();
         private UvtTestResults _uvtTestResults;
 
-        private const int BEGINING_INSTRUCTION_PAGE_RESULT_INDEX = 3; // the starting index of form factor instruction page result
+        private const int BEGINNING_INSTRUCTION_PAGE_RESULT_INDEX = 3; // the starting index of form factor instruction page result
         private const int ENDING_INSTRUCTION_PAGE_RESULT_INDEX = 6;   // the ending index of form factor instruction page result
         /// <summary>
         /// Only the first 8 rotation results are checked for the 1-4 summary; with fewer, those
         /// recorded are checked.
         /// </summary>
-        private const int TOTAL_ROTATION_TESTS_MINUS_FACE_UP_DOWN = 8; //there are 10 roation test names. But we do a min and max, so exclude those 2 reset values
+        private const int TOTAL_ROTATION_TESTS_MINUS_FACE_UP_DOWN = 8; //there are 10 rotation test names. But we do a min and max, so exclude those 2 reset values
 
 
         public TwoInOneModeResults()
@@ -43,9 +43,9 @@ namespace Intel.PVT.ApplicationModel.TwoInOneModeResults
         {
             // Removes indexes 6 down to 3 in that order so earlier removals don't shift later
             // ones. With 4 to 6 entries, the entries from index 3 on are removed.
-            if (_formFactorResults.Count > BEGINING_INSTRUCTION_PAGE_RESULT_INDEX)
+            if (_formFactorResults.Count > BEGINNING_INSTRUCTION_PAGE_RESULT_INDEX)
             {
-                for (int i = System.Math.Min(ENDING_INSTRUCTION_PAGE_RESULT_INDEX, _formFactorResults.Count - 1); i >= BEGINING_INSTRUCTION_PAGE_RESULT_INDEX; i--)
+                for (int i = System.Math.Min(ENDING_INSTRUCTION_PAGE_RESULT_INDEX, _formFactorResults.Count - 1); i >= BEGINNING_INSTRUCTION_PAGE_RESULT_INDEX; i--)
                 {
                     _formFactorResults.RemoveAt(i);
                 }
@@ -102,7 +102,7 @@ namespace Intel.PVT.ApplicationModel.TwoInOneModeResults
         {
             AddTestDataList(FormFactorResults, "Form Factor Mode Tests", "FormFactorModeTests");
             AddTestDataList(RotationResults, "Rotation Tests", "RotationTests");
-            EvaluateRoationResults1Through4();
+            EvaluateRotationResults1Through4();
             EvaluateOverallTestResult();
         }
 
@@ -165,9 +165,9 @@ namespace Intel.PVT.ApplicationModel.TwoInOneModeResults
             }
         }
 
-        private void EvaluateRoationResults1Through4()
+        private void EvaluateRotationResults1Through4()
         {
-            List<UvtTestData> rotaions1to4 = new List<UvtTestData>();
+            List<UvtTestData> rotations1To4 = new List<UvtTestData>();
 
             UvtTestData result = new UvtTestData
                 {
@@ -189,8 +189,8 @@ namespace Intel.PVT.ApplicationModel.TwoInOneModeResults
                 }
             }
 
-            rotaions1to4.Add(result);
-            AddTestDataList(rotaions1to4, "Rotations 1-4 Pass", "Rotations_1-4_Pass");
+            rotations1To4.Add(result);
+            AddTestDataList(rotations1To4, "Rotations 1-4 Pass", "Rotations_1-4_Pass");
         }
 
         private void EvaluateOverallTestResult()

@@ -303,7 +303,7 @@ namespace Intel.PVT.ApplicationModel.UvtVersionUpgrade
                 {
                     if (GetTestResultVersion(testFromProgramData) >= UVTVersion.Make(currentTest.MinImportVersion))
                     {
-                        TestResultInfo testResultInfo = GetBasicTestInfoListForExport(currentTest, testFromProgramData);
+                        TestResultInfo testResultInfo = GetBasicTestResultInfoForExport(currentTest, testFromProgramData);
                         _ieMgr.ExportResults(testResultInfo, new FileInfo(Path.Combine(_wizardsFolder.FullName, currentTest.TestName + ".xml")));
                         // The status is copied only after a successful export, so a failed export
                         // leaves the default entry in the new list.
@@ -586,7 +586,7 @@ namespace Intel.PVT.ApplicationModel.UvtVersionUpgrade
             };
         }
 
-        private TestResultInfo GetBasicTestInfoListForExport(TestInfo test, TestInfo testFromProgramData)
+        private TestResultInfo GetBasicTestResultInfoForExport(TestInfo test, TestInfo testFromProgramData)
         {
             TestResultInfo testresultInfo = new TestResultInfo();
             // The creation date comes from the new build's XMLResultFile name as it lies in the
