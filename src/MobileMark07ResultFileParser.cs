@@ -282,8 +282,7 @@ namespace Intel.PVT.ApplicationModel
             // With no resolver, external DTDs and entities are not fetched while the file loads.
             document.XmlResolver = null;
             document.Load(xmlResultFilePath.FullName);
-            XPathNavigator navigator = document.CreateNavigator();
-            return navigator;
+            return document.CreateNavigator();
         }
 
         #endregion

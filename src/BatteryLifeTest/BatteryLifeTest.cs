@@ -357,7 +357,7 @@ namespace Intel.PVT.ApplicationModel.BatteryLifeTest
 
                     if (!batteryTempFileOne.Exists && !batteryTempFileTwo.Exists)
                     {
-                        throw new DetectionException(string.Format("Both battery temp files BatteryTimestampFileA and BatteryTimestampFileB, do not exist"));
+                        throw new DetectionException("Both battery temp files BatteryTimestampFileA and BatteryTimestampFileB, do not exist");
                     }
                     int csvCriticalBatteryLevelA = CriticalBatteryLevel;
                     int csvCriticalBatteryLevelB = CriticalBatteryLevel;
@@ -426,7 +426,7 @@ namespace Intel.PVT.ApplicationModel.BatteryLifeTest
                     string detailedWritePath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + BL_APP_PROGRAM_DATA_FOLDER;
                     // When both durations are equal, file A is used, matching the rule for
                     // Duration and the critical level.
-                    string detailedFileStrValue = (durationA >= durationB) ? File.ReadAllText(batteryTempFileOne.FullName) : File.ReadAllText(batteryTempFileTwo.FullName); ;
+                    string detailedFileStrValue = (durationA >= durationB) ? File.ReadAllText(batteryTempFileOne.FullName) : File.ReadAllText(batteryTempFileTwo.FullName);
 
                     // This overwrites the detailed CSV each time and adds a header row above the
                     // raw file contents.

@@ -103,7 +103,6 @@ namespace Intel.PVT.ApplicationModel.ImportExport
         {
             ValidateTestResultInfoForExport(resultSpec);
             FileInfo fingerprintFile = new FileInfo(resultSpec.FingerprintFile);
-            string tempFingerPrintName = fingerprintFile.FullName;
 
             TestResultInfo expResInfo = new TestResultInfo()
                                         {
@@ -116,7 +115,7 @@ namespace Intel.PVT.ApplicationModel.ImportExport
                                             UserComments = resultSpec.UserComments,
                                             UserCompany = resultSpec.UserCompany,
                                             TestName = resultSpec.TestName,
-                                            FingerprintFile = tempFingerPrintName,
+                                            FingerprintFile = fingerprintFile.FullName,
                                             ResultFiles = resultSpec.ResultFiles
                                         };
             List<FileAttachment> resultFiles = new List<FileAttachment>();

@@ -199,7 +199,6 @@ namespace Intel.PVT.ApplicationModel.Script
                     throw new PsScriptExecutionException(ps.Streams.Error[0]);
                 }
             }
-            return;
         }
         /// <summary>
         /// Builds the chain of exception type names from outer to inner, for example
@@ -363,12 +362,11 @@ namespace Intel.PVT.ApplicationModel.Script
 
         private void OutputDataAdded(object sender, DataAddedEventArgs e)
         {
-            var sender2 = sender as PSDataCollection<PSObject>;
+            var psObjects = sender as PSDataCollection<PSObject>;
             if (!(sender is PSDataCollection<PSObject>))
             {
                 throw new PsScriptException("OutputDataAdded, unable to get PSDataCollection<PSObject>.");
             }
-            PSDataCollection<PSObject> psObjects = sender2;
             // ReadAll drains the collection, so each output object reaches the handler only once.
             foreach (var v in psObjects.ReadAll())
             {

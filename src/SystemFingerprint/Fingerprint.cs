@@ -51,7 +51,6 @@ namespace Intel.PVT.ApplicationModel.SystemFingerprint
             TestName = testName;
             ResultFileSignature = new byte[resultsSignature.Length];
             ResultFileSignature = resultsSignature;
-            BatteriesList = new List<BatteryInfo>();
             BatteriesList = batteryList;
             // The CPU, chipset, BIOS, OS, memory and system parts are copied into new objects. The
             // lists and the signature array are kept by reference, so later changes to the
@@ -60,12 +59,9 @@ namespace Intel.PVT.ApplicationModel.SystemFingerprint
             CpuInformation = new CpuInfo(cpuInfo.Brandstring, cpuInfo.CpuId);
             ChipsetInformation = new ChipsetInfo(chipsetInfo.PchDeviceId, chipsetInfo.PchName);
             BiosInformation = new BiosInfo(biosInfo.BiosManufacturer, biosInfo.BiosVersion);
-            DrivesList = new List<DrivesInfo>();
             DrivesList = drivesInfos;
             OsInformation = new OsInfo(osInfo.OsName, osInfo.OsVersion, osInfo.OsLanguage, osInfo.OsBuildNumber);
-            WifiAdapterList = new List<WifiAdapterInfo>();
             WifiAdapterList = wifiAdapterInfos;
-            GraphicsAdapterList = new List<GraphicAdapterInfo>();
             GraphicsAdapterList = graphicAdapterInfos;
             MemoryInformation = new MemoryInfo(memoryInfo.MemorySize);
             SystemInformation = new SystemInfo(systemInfo.IsConnectedStandbySupported);
@@ -699,13 +695,13 @@ namespace Intel.PVT.ApplicationModel.SystemFingerprint
                 string b2Model = Battery.Instance.BatteryTwoDeviceName;
 
                 //here we add the optional battery, if present, or a dummy
-                batteries.Add(new SystemFingerprintInfo.BatteryInfo(Convert.ToDecimal(b1Capacity), b1Manufacturer,
+                batteries.Add(new SystemFingerprintInfo.BatteryInfo(b1Capacity, b1Manufacturer,
                                                                     b1Model));
 
                 //here we add the second optional battery, if present
                 if ((b2Model != string.Empty) && (b2Manufacturer != string.Empty))
                 {
-                    batteries.Add(new SystemFingerprintInfo.BatteryInfo(Convert.ToDecimal(b2Capacity), b2Manufacturer,
+                    batteries.Add(new SystemFingerprintInfo.BatteryInfo(b2Capacity, b2Manufacturer,
                                                                         b2Model));
                 }
             }

@@ -540,7 +540,7 @@ namespace Intel.PVT.ApplicationModel.UvtVersionUpgrade
             {
                 try
                 {
-                    DirectoryInfo parentDir = new DirectoryInfo(_updateRequest.ProgramDataPath.Parent.FullName);
+                    DirectoryInfo parentDir = _updateRequest.ProgramDataPath.Parent;
                     // "hh" is a 12-hour clock, so runs twelve hours apart in the same minute and
                     // day produce the same name; the stamp has minute resolution only.
                     _backupFile = new FileInfo(Path.Combine(parentDir.FullName, _updateRequest.AppName + "_VersionUpdate_Backup_" + DateTime.Now.ToString("yyyy_MM_dd.hh_mm") + ".zip"));
@@ -622,8 +622,7 @@ namespace Intel.PVT.ApplicationModel.UvtVersionUpgrade
             // in program data.
             using TextReader reader = new StreamReader(Path.Combine(_updateRequest.ResourcesDirectory, _testInfoListFromProgramDataFileName));
             XmlSerializer serializer = new XmlSerializer(typeof(TestInfoList));
-            TestInfoList testListFromCurrentBuild = (TestInfoList)serializer.Deserialize(reader);
-            return testListFromCurrentBuild;
+            return (TestInfoList)serializer.Deserialize(reader);
         }
 
         private UVTVersion GetTestResultVersion(TestInfo testFromProgramData)
@@ -633,7 +632,6 @@ namespace Intel.PVT.ApplicationModel.UvtVersionUpgrade
             using TextReader reader = new StreamReader(Path.Combine(_updateRequest.ProgramDataPath.FullName, testFromProgramData.FingerprintFile));
             XmlSerializer serializer = new XmlSerializer(typeof(SystemFingerprintInfo));
             SystemFingerprintInfo sys = (SystemFingerprintInfo)serializer.Deserialize(reader);
-            reader.Close();
             return sys.LaunchingAppInfo.AppVersion;
         }
 
